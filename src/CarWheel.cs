@@ -1,0 +1,46 @@
+using UnityEngine;
+
+/// <summary>
+/// A wheel's role flags plus its collider; it moves the visual mesh to follow the collider's pose.
+/// </summary>
+[RequireComponent(typeof(WheelCollider))]
+public class CarWheel : MonoBehaviour
+{
+    [field: SerializeField]
+    public bool Steerable { get; private set; }
+    
+    [field: SerializeField]
+    public bool Drive { get; private set; }
+    
+    [field: SerializeField]
+    public bool Brake { get; private set; }
+
+    [field: SerializeField]
+    public Transform WheelMeshTransform { get; private set; }
+    
+    [field: System.NonSerialized]
+    public WheelCollider WheelCollider { get; private set; }
+    
+    [System.NonSerialized]
+    private Quaternion initialRotation;
+
+    private void Awake()
+    {
+        this.WheelCollider = GetComponent<WheelCollider>();
+        // This rotation must be captured in Awake, because WheelMeshTransform has to be assigned
+        // in the inspector before then.
+        this.initialRotation = WheelMeshTransform.localRotation;
+    }
+
+    private void Update()
+    {
+        SyncMeshTransform();
+    }
+
+    private void SyncMeshTransform()
+    {
+        // Only the position is copied to the mesh; the rotation from the pose is not applied.
+        this.WheelCollider.GetWorldPose(out var position, out var rotation);
+        this.WheelMeshTransform.position = position; 
+    }
+}

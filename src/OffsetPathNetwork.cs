@@ -1,0 +1,6 @@
+/// <summary>
+/// A <see cref="NetworkOfOneType"/> for <see cref="OffsetPath"/>s.
+/// </summary>
+public class OffsetPathNetwork: NetworkOfOneType<OffsetPathHolder, OffsetPath, OffsetPathNetwork>
+{
+}
