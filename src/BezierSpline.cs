@@ -455,6 +455,11 @@ public class BezierSpline : IHolderObserver
         }
 
         /// <summary>
+        /// The first anchor of every spline.
+        /// </summary>
+        public static readonly AnchorNumber Head = new AnchorNumber(0);
+
+        /// <summary>
         /// Alias for Index == 0;
         /// </summary>
         public bool IsHead(BezierSpline spline)
@@ -608,35 +613,4 @@ public readonly struct SplineSegmentView : IEquatable<SplineSegmentView>
 
     public override int GetHashCode() => HashCode.Combine(Spline, StartIndex);
     #endregion
-}
-
-public class SplineSegmentList : IReadOnlyList<SplineSegmentView>
-{
-    private readonly BezierSpline spline;
-
-    internal SplineSegmentList(BezierSpline spline)
-    {
-        this.spline = spline;
-    }
-
-    /// <summary>
-    /// Index i maps to the segment starting at point 3i; there is no bounds check here.
-    /// </summary>
-    public SplineSegmentView this[int index] => new SplineSegmentView(spline, index * 3);
-
-    /// <summary>
-    /// Both an empty spline and a single-point spline have zero segments, since (0 - 1) / 3 and (1
-    /// - 1) / 3 are both 0.
-    /// </summary>
-    public int Count => (spline.Points.Count - 1) / 3;
-
-    public IEnumerator<SplineSegmentView> GetEnumerator()
-    {
-        return new SplineSegmentEnumerator(this);
-    }
-
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-    {
-        return GetEnumerator();
-    }
 }

@@ -197,8 +197,8 @@ public class Car : RoadUser, IPersistentDataContainer
 
     private void HandleWheels()
     {
-        // Any mode other than Forward reverses the motor torque; braking is unaffected.
-        float driveMultiplier = this.DriveMode == CarDriveMode.Forward ? 1 : -1;
+        // Any mode other than Drive reverses the motor torque; braking is unaffected.
+        float driveMultiplier = this.DriveMode == CarDriveMode.Drive ? 1 : -1;
         foreach (var wheel in this.wheels)
         {
             if (wheel.Steerable)

@@ -32,7 +32,7 @@ public class FineInfoDialog : MonoBehaviour
     {
         // Only injury fines accumulate; an off-road fine shows only its own amount, yet leaves
         // earlier injury totals in place.
-        if (fine.Type == Car.FineType.CrashedIntoCustomer)
+        if (fine.Type == Car.FineType.DrivedIntoPerson)
         {
             cumulativePeopleInjured += 1;
             cumulativeAmount += fine.Amount;
@@ -51,7 +51,7 @@ public class FineInfoDialog : MonoBehaviour
         {
             case Car.FineType.DrivedOutOfRoad:
                 return Score.FormatMoney(fine.Amount);
-            case Car.FineType.CrashedIntoCustomer:
+            case Car.FineType.DrivedIntoPerson:
                 return Score.FormatMoney(cumulativeAmount);
             default:
                 throw new InvalidOperationException("Impossible exception.");
@@ -64,7 +64,7 @@ public class FineInfoDialog : MonoBehaviour
         {
             case Car.FineType.DrivedOutOfRoad:
                 return "driving out of the road";
-            case Car.FineType.CrashedIntoCustomer:
+            case Car.FineType.DrivedIntoPerson:
                 if (cumulativePeopleInjured == 1)
                 {
                     return "crashing into a person";

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using NetworkSearch;
+using static NetworkSearch;
 using static PolylineUtils;
 using System;
 
@@ -225,7 +225,7 @@ public class HorizontalNavigation : MonoBehaviour
     Vector3 OffsetAndTransform(BezierSpline.SampledPoint point, LinearNetworkElement path, float offset)
     {
         var localPoint = point.Point + VectorUtils.RotateRight2D(point.Tangent().normalized) * offset;
-        var worldPoint = path.Holder.Transform.TransformPoint(localPoint);
+        var worldPoint = ((INetworkElementHolder) path.Holder).Transform.TransformPoint(localPoint);
         var heightPoint = VectorUtils.WithY(worldPoint, LineHeight);
         return heightPoint;
     }
@@ -234,7 +234,7 @@ public class HorizontalNavigation : MonoBehaviour
     {
         // Offset is a quarter of the road width, which centres the line in one lane of a two-lane
         // road. Non-road holders get no offset.
-        var holder = element.Holder.GetRoad();
+        var holder = ((INetworkElementHolder) element.Holder).GetRoad();
         if (holder != null)
             return holder.Element.Width / 4;
         return 0f;

@@ -60,7 +60,7 @@ public static class MathUtils
         return d < 0 ? -d : d;
     }
 
-    public static T RandomItem<T>(IReadOnlyList<T> list)
+    public static T RandomItem<T>(this IReadOnlyList<T> list)
     {
         if (list.Count == 0)
         {

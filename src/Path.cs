@@ -229,7 +229,7 @@ public class Path : LinearNetworkElement
     }
 
     public override Vector3 Interpolate(LinearNetworkElement.LinearEnd from, float t) {
-        return from == LinearNetworkElement.LinearEnd.Start ?
+        return from == LinearNetworkElement.LinearEnd.Head ?
             this.Spline.Interpolate(t) : this.Spline.InterpolateBackwards(t);
     }
 

@@ -55,9 +55,9 @@ public static class PersistentStorage
     /// </summary>
     public static TData LoadData<TData>(string containerName) => (TData)LoadData(containerName, typeof(TData));
     
-    private static string GetPath(string uniqueName) => Path.Combine(GetDirectory(), uniqueName + ".data");
+    private static string GetPath(string uniqueName) => System.IO.Path.Combine(GetDirectory(), uniqueName + ".data");
 
-    private static string GetDirectory() => Path.Combine(Application.persistentDataPath, "traffic-data");
+    private static string GetDirectory() => System.IO.Path.Combine(Application.persistentDataPath, "traffic-data");
 
     public static void Initialize()
     {

@@ -721,7 +721,7 @@ public class PersonsManager : MonoBehaviour, IPersistentDataContainer
     }
 }
 
-[SerializeField]
+[Serializable]
 public class PersonsManagerData : IPersistentData
 {
     public List<PersonData> Persons;

@@ -97,7 +97,7 @@ public struct SerializableDecimal : ISerializationCallbackReceiver
         return !(lhs == rhs);
     }
 
-    public static explicit operator SerializableDecimal(decimal value)
+    public static implicit operator SerializableDecimal(decimal value)
     {
         return new SerializableDecimal(value);
     }

@@ -115,7 +115,7 @@ public struct SerializableGuid : ISerializationCallbackReceiver
         return new SerializableGuid(xored);
     }
 
-    public static explicit operator SerializableGuid(Guid guid)
+    public static implicit operator SerializableGuid(Guid guid)
     {
         return new SerializableGuid(guid);
     }
