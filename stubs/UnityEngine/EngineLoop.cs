@@ -33,6 +33,9 @@ namespace UnityEngine
         /// <summary>Set by Application.Quit; the host stops running frames.</summary>
         public static bool QuitRequested { get; internal set; }
 
+        /// <summary>The objects at the root of the loaded scene, inactive ones too.</summary>
+        public static IEnumerable<GameObject> RootObjects => SceneObjects.Where(o => o.transform.parent == null);
+
         internal static IEnumerable<GameObject> SceneObjects => objects.Where(o => !o.destroyed && !o.isAsset).ToList();
 
         public static void RegisterScene(string name, Action builder) => sceneBuilders[name] = builder;
@@ -159,10 +162,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Awake and OnEnable, or OnDisable, down the hierarchy whose activity changed.</summary>
+        /// <summary>Awake and OnEnable, or OnDisable, through the hierarchy whose activity changed, children first.</summary>
         internal static void ActivationChanged(GameObject root, bool nowActive)
         {
-            var affected = root.transform.SelfAndDescendants().Select(t => t.gameObject)
+            var affected = root.transform.DescendantsThenSelf().Select(t => t.gameObject)
                 .Where(o => o == root || o.activeSelf).SelectMany(o => o.components.OfType<Behaviour>()).ToList();
             foreach (var b in affected)
             {

@@ -167,6 +167,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
 
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
+
         internal Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public bool TryGetComponent<T>(out T component)
@@ -354,6 +356,14 @@ namespace UnityEngine
         }
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+
+        internal IEnumerable<Transform> DescendantsThenSelf()
+        {
+            foreach (var child in children.ToList())
+                foreach (var t in child.DescendantsThenSelf())
+                    yield return t;
+            yield return this;
+        }
 
         internal IEnumerable<Transform> SelfAndDescendants()
         {
