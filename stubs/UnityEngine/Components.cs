@@ -9,11 +9,22 @@ namespace UnityEngine
 {
     public sealed class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+        private Vector3[] points = Array.Empty<Vector3>();
+
+        public Vector3[] vertices
+        {
+            get => points;
+            set
+            {
+                points = value;
+                bounds = Bounds.FromPoints(value);
+            }
+        }
+
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public int[] triangles { get; set; } = Array.Empty<int>();
 
-        public Bounds bounds => Bounds.FromPoints(vertices);
+        public Bounds bounds { get; private set; }
 
         public void CombineMeshes(CombineInstance[] combine)
         {

@@ -259,16 +259,17 @@ namespace UnityEngine
         private static void DetectTriggers()
         {
             var colliders = SceneObjects.Where(o => o.activeInHierarchy).SelectMany(o => o.components)
-                .OfType<Collider>().Where(c => c.enabled && !c.destroyed && c.HasShape).ToList();
+                .OfType<Collider>().Where(c => c.enabled && !c.destroyed && c.HasShape)
+                .Select(c => (collider: c, bounds: c.bounds, body: c.attachedRigidbody)).ToList();
             var now = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < colliders.Count; i++)
             {
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
-                    Collider a = colliders[i], b = colliders[j];
-                    if (!(a.isTrigger || b.isTrigger) || (a.attachedRigidbody == null && b.attachedRigidbody == null)) continue;
-                    if (a.attachedRigidbody != null && a.attachedRigidbody == b.attachedRigidbody) continue;
-                    if (!a.bounds.Intersects(b.bounds)) continue;
+                    var (a, boundsA, bodyA) = colliders[i];
+                    var (b, boundsB, bodyB) = colliders[j];
+                    if (!(a.isTrigger || b.isTrigger) || (bodyA is null && bodyB is null) || ReferenceEquals(bodyA, bodyB)) continue;
+                    if (!boundsA.Intersects(boundsB)) continue;
                     now.Add((a, b));
                     if (touchingPairs.Contains((a, b))) continue;
                     SendTrigger(a.gameObject, b);
