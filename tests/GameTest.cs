@@ -69,10 +69,18 @@ public abstract class GameTest : IDisposable
         }
     }
 
-    /// <summary>Waits for an offer and accepts it; returns the waiting customer.</summary>
+    /// <summary>Waits for an offer of a customer far from their destination and accepts it with the car parked far away, facing them; returns the waiting customer.</summary>
     protected TaxiCustomer AcceptOffer()
     {
-        WaitUntil(() => Mission.State is TaxiMission.OfferingNewCustomer);
+        WaitUntil(() =>
+        {
+            if (Mission.State is not TaxiMission.OfferingNewCustomer { OfferedCustomer: var offered }) return false;
+            if (Vector3.Distance(offered.Person.transform.position, offered.TaxiDestination.GetPosition()) > 30) return true;
+            Run("click Canvas/TaxiMissionControls/NewCustomerOffer/RejectButton");
+            return false;
+        });
+        var person = ((TaxiMission.OfferingNewCustomer)Mission.State).OfferedCustomer.Person;
+        Run(person.transform.position.x < 100 ? "car 180 3 270" : "car 20 -3 90");
         Run("click Canvas/TaxiMissionControls/NewCustomerOffer/AcceptButton");
         return ((TaxiMission.CustomerWaiting)Mission.State).Customer;
     }
