@@ -26,3 +26,47 @@ public class PersistenceTests : GameTest
         Assert.Null(PersistentStorage.LoadData<TaxiMission.TaxiMissionData>("no_such_save"));
     }
 }
+
+public class SerializationRuleTests : GameTest
+{
+    [Fact]
+    public void SerializableTypesSurviveJsonUtility()
+    {
+        var guid = System.Guid.NewGuid();
+        var id = JsonUtility.FromJson<NetworkElement.ElementID>(JsonUtility.ToJson(new NetworkElement.ElementID(guid)));
+        Assert.True(id.Value == guid);
+
+        var amount = JsonUtility.FromJson<TaxiMission.MissionScore>(JsonUtility.ToJson(new TaxiMission.MissionScore(-1234.565m, 0, 0)));
+        Assert.Equal(-1234.565m, amount.Money.Value);
+
+        var dict = new SerializableDict<string, Distance>();
+        dict["a"] = Distance.FromMeters(5);
+        dict["b"] = Distance.FromKilometers(2);
+        var copy = JsonUtility.FromJson<SerializableDict<string, Distance>>(JsonUtility.ToJson(dict));
+        Assert.Equal(new[] { "a", "b" }, copy.Keys);
+        Assert.Equal(2000, copy["b"].Meters);
+
+        var walking = new PersonData(Vector3.one, Quaternion.identity, (Vector3?)new Vector3(1, 2, 3), 2.5f);
+        var standing = new PersonData(Vector3.zero, Quaternion.identity, (Vector3?)null, 1);
+        Assert.Equal(new Vector3(1, 2, 3), ((Vector3?)JsonUtility.FromJson<PersonData>(JsonUtility.ToJson(walking)).Destination).Value);
+        Assert.Null((Vector3?)JsonUtility.FromJson<PersonData>(JsonUtility.ToJson(standing)).Destination);
+    }
+
+    [Fact]
+    public void StorageWithoutAFileOrAfterDeletingAllLeavesContainersAlone()
+    {
+        IPersistentDataContainer mission = new GameObject("Taxi Mission").AddComponent<TaxiMission>();
+        PersistentStorage.RestoreData(mission);
+        Assert.Equal(0, ((TaxiMission)mission).Score.NumberOfReviews);
+        Assert.IsType<TaxiMission.WaitingForNextCustomer>(((TaxiMission)mission).State);
+
+        mission.SetPersistentData(new TaxiMission.TaxiMissionData(new TaxiMission.MissionScore(5, 5, 1), new TaxiMission.WaitingForNextCustomer()));
+        PersistentStorage.SaveData(mission);
+        PersistentStorage.DeleteAllData();
+        Assert.Null(PersistentStorage.LoadData<TaxiMission.TaxiMissionData>("taxi_mission"));
+        Assert.Throws<System.IO.DirectoryNotFoundException>(() => PersistentStorage.SaveData(mission));
+        PersistentStorage.Initialize();
+        PersistentStorage.SaveData(mission);
+        Assert.Equal(5m, PersistentStorage.LoadData<TaxiMission.TaxiMissionData>("taxi_mission").Score.Money.Value);
+    }
+}
