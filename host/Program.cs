@@ -21,7 +21,7 @@ public static class Program
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
             {
-                Console.WriteLine($"Cannot run \"{line}\": {e}");
+                Console.WriteLine($"Cannot run \"{line}\": {e.Message}");
             }
         }
         if (!EngineLoop.QuitRequested) Application.Quit();
