@@ -339,10 +339,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         /// <summary>Finds a descendant by a path of names such as "A/B", inactive ones included.</summary>
         public Transform Find(string path)
         {
@@ -387,7 +383,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
+        internal readonly Type m_Type0;
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
