@@ -28,8 +28,14 @@ public class PedestrianJobTests : GameTest
     public void HittingAPersonKillsThemAndFinesTheDriver()
     {
         StartLevel();
-        WaitUntil(() => Find<Person>() != null && Find<Person>().transform.position.x is > 10 and < 190, 60);
-        var person = Find<Person>();
+        Person person = null;
+        WaitUntil(() =>
+        {
+            var people = UnityEngine.Object.FindObjectsOfType<Person>();
+            person = people.FirstOrDefault(p => p.transform.position.x is > 10 and < 190 &&
+                                                people.All(other => other == p || Vector3.Distance(other.transform.position, p.transform.position) > 6));
+            return person != null;
+        }, 60);
         var position = person.transform.position;
         Run(FormattableString.Invariant($"car {position.x} {Math.Sign(position.z) * 4.8f} {(position.z > 0 ? 0 : 180)} 10"), "wait 0.1");
 
