@@ -12,13 +12,12 @@ public class NetworkRuleTests : GameTest
     private static Path Straight(params float[] xs)
     {
         var path = Path.NewPath(new BezierSpline(new Vector3(xs[0], 0, 0)));
-        for (int i = 1; i < xs.Length; i++)
-        {
-            float from = xs[i - 1], to = xs[i];
-            path.Spline.AppendSegment(new Vector3(to, 0, 0), new Vector3(from + (to - from) / 3, 0, 0), new Vector3(from + 2 * (to - from) / 3, 0, 0));
-        }
+        for (int i = 1; i < xs.Length; i++) AppendStraight(path.Spline, xs[i - 1], xs[i]);
         return path;
     }
+
+    private static void AppendStraight(BezierSpline spline, float from, float to) =>
+        spline.AppendSegment(new Vector3(to, 0, 0), new Vector3(from + (to - from) / 3, 0, 0), new Vector3(from + 2 * (to - from) / 3, 0, 0));
 
     private static void Join(LinearNetworkElement a, int anchorA, LinearNetworkElement b, int anchorB) =>
         a.Attach(a.GetAnchorUid(N(anchorA)), b, b.GetAnchorUid(N(anchorB)));
@@ -94,7 +93,7 @@ public class NetworkRuleTests : GameTest
         Path NewPath(float from, float to)
         {
             var holder = new GameObject("Path") { transform = { parent = networkObject.transform } }.AddComponent<PathHolder>();
-            holder.Element.Spline.AppendSegment(new Vector3(to - from, 0, 0), new Vector3((to - from) / 3, 0, 0), new Vector3(2 * (to - from) / 3, 0, 0));
+            AppendStraight(holder.Element.Spline, 0, to - from);
             return holder.Element;
         }
         var a = NewPath(0, 10);
