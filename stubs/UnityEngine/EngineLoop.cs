@@ -176,10 +176,16 @@ namespace UnityEngine
                 }
                 else
                 {
-                    coroutines.RemoveAll(c => c.owner == b);
-                    if (b.awoken && b.enabled) Send(b, "OnDisable");
+                    Disable(b);
                 }
             }
+        }
+
+        /// <summary>Stops the behaviour's coroutines and sends OnDisable if it was enabled.</summary>
+        private static void Disable(Behaviour b)
+        {
+            coroutines.RemoveAll(c => c.owner == b);
+            if (b.awoken && b.enabled && !b.destroyed) Send(b, "OnDisable");
         }
 
         /// <summary>Calls the named method of the behaviour's class or its bases, public or not.</summary>
@@ -301,10 +307,7 @@ namespace UnityEngine
             {
                 var tree = gameObject.transform.SelfAndDescendants().Select(t => t.gameObject).ToList();
                 foreach (var b in tree.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<Behaviour>().ToList())
-                {
-                    coroutines.RemoveAll(c => c.owner == b);
-                    if (b.awoken && b.enabled && !b.destroyed) Send(b, "OnDisable");
-                }
+                    Disable(b);
                 foreach (var b in tree.SelectMany(o => o.components).OfType<Behaviour>().Where(b => b.awoken).ToList())
                     Send(b, "OnDestroy");
                 gameObject.transform.parentTransform?.children.Remove(gameObject.transform);
@@ -315,8 +318,7 @@ namespace UnityEngine
             {
                 if (component is Behaviour b && b.awoken)
                 {
-                    coroutines.RemoveAll(c => c.owner == b);
-                    if (b.enabled && b.gameObject.activeInHierarchy) Send(b, "OnDisable");
+                    if (b.gameObject.activeInHierarchy) Disable(b);
                     Send(b, "OnDestroy");
                 }
                 component.destroyed = true;
