@@ -52,7 +52,7 @@ public class BezierSpline : IHolderObserver
     /// This keeps the first anchor's position so that a spline emptied by RemoveSegment can be
     /// restarted at the same place.
     /// </summary>
-    [field: SerializeField, HideInInspector] public Vector3 BaseAnchor { get; }
+    [field: SerializeField, HideInInspector] public Vector3 BaseAnchor { get; private set; }
 
     public BezierSpline(Vector3 baseAnchor)
     {

@@ -208,7 +208,8 @@ public class Car : RoadUser, IPersistentDataContainer
 
             if (wheel.Drive)
             {
-                wheel.WheelCollider.motorTorque = this.MotorTorque * driveMultiplier * this.numOfWheelsWithDrive;
+                // The total motor torque is shared equally among the driving wheels.
+                wheel.WheelCollider.motorTorque = this.MotorTorque * driveMultiplier / this.numOfWheelsWithDrive;
             }
 
             if (wheel.Brake)

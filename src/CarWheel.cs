@@ -39,8 +39,8 @@ public class CarWheel : MonoBehaviour
 
     private void SyncMeshTransform()
     {
-        // Only the position is copied to the mesh; the rotation from the pose is not applied.
+        // The mesh takes the pose's position, and its rotation on top of the mesh's own initial one.
         this.WheelCollider.GetWorldPose(out var position, out var rotation);
-        this.WheelMeshTransform.position = position; 
+        this.WheelMeshTransform.SetPositionAndRotation(position, rotation * this.initialRotation);
     }
 }

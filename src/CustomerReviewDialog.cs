@@ -77,13 +77,13 @@ public class CustomerReviewDialog : MonoBehaviour
         if (gameObject.activeSelf)
         {
             secondsSinceShown += Time.deltaTime;
-            // Reset before notifying so a reshow triggered from OnReviewClosed starts a fresh
-            // timer.
+            // Reset and hidden before notifying so a reshow triggered from OnReviewClosed starts a
+            // fresh timer and stays visible.
             if (secondsSinceShown >= showSeconds)
             {
                 secondsSinceShown = 0;
-                mission.OnReviewClosed();
                 gameObject.SetActive(false);
+                mission.OnReviewClosed();
             }
         }
     }

@@ -37,7 +37,7 @@ public abstract class GroupOfHolders<THolder> : MonoBehaviour,
 
         // Destroyed Unity objects compare equal to null, so holders deleted since the last call
         // are pruned before any add or remove.
-        members.RemoveAll(member => member == null);
+        members.RemoveAll(member => member is UnityEngine.Object unityObject ? unityObject == null : member == null);
     }
 
     /**

@@ -36,8 +36,8 @@ public abstract class HolderInGroup<THolder, TElement, TGroup> : Holder<TElement
 
     protected override void OnDisable() {
         // Removes the holder before the flag is cleared, so a disabled holder is never left in its
-        // group's members.
-        Group.RemoveMember((THolder) this);
+        // group's members; Group is still unset when Initialize has not run.
+        if (Group != null) Group.RemoveMember((THolder) this);
 
         base.OnDisable();
     }

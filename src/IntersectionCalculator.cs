@@ -46,7 +46,8 @@ public struct Line2D
     }
 
     /// <summary>
-    /// Solves the two line equations by eliminating x through D.
+    /// Solves the two line equations by eliminating x through D, or by Cramer's rule when a line
+    /// runs parallel to the x axis.
     /// </summary>
     public bool Intersection(Line2D other, out Vector2 intersection)
     {
@@ -62,7 +63,12 @@ public struct Line2D
 
         if (Mathf.Approximately(D, 0) || Mathf.Approximately(A, 0))
         {
-            throw new System.InvalidOperationException("This shouldn't happen, please improve the algorithm.");
+            // x cannot be eliminated through D, and y not back-substituted through A.
+            var determinant = A * E - B * D;
+            intersection = Mathf.Approximately(determinant, 0)
+                ? new Vector2()
+                : new Vector2((B * F - C * E) / determinant, (C * D - A * F) / determinant);
+            return !Mathf.Approximately(determinant, 0);
         }
         
         // y(B - AE/D) = AF/D - C

@@ -13,13 +13,13 @@ public class Network : GroupOfHolders<INetworkElementHolder>
 		{
 			foreach (INetworkElementHolder potentialNeighbor in members)
 			{
-				// A member with an empty ID cannot be matched against saved attachments; the loop
-				// stops and returns true, so links to any later members are not rebuilt either.
+				// A member with an empty ID cannot be matched against saved attachments, so only that
+				// pair is skipped and links to the later members are still rebuilt.
 				if (potentialNeighbor.NetworkElement.ElementUid.Value == Guid.Empty ||
 					newHolder.NetworkElement.ElementUid.Value == Guid.Empty)
 				{
 					Debug.LogWarning("Element was deserialized with empty Guid. Not deserializing its connections.");
-					return true;
+					continue;
 				}
 				// Each side restores only the links it saved itself, so both directions are
 				// needed; the self case runs once to restore links between two anchors of the same
@@ -89,15 +89,15 @@ public class Network : GroupOfHolders<INetworkElementHolder>
 			if (elementHolder is PathHolder roadHolder)
 			{
 				Path road = roadHolder.Element;
-				if (roadHolder == null)
+				if (road == null)
 				{
 					Debug.Log($"!null");
 				}
 				else
 				{
 					Debug.Log($"!path{road} (no. junctions: {road.Junctions.Count})");
+					PrintPathDebugInfo(road);
 				}
-				PrintPathDebugInfo(road);
 			}
 		}
 	}

@@ -297,6 +297,12 @@ public abstract class NetworkElement : IHolderObserver, ISerializationCallbackRe
 	/// </summary>
 	private void RedirectSerializedAttachments(AnchorID ourAnchor, SerializableAttachmentInfo redirectTo)
 	{
+		// An anchor whose saved link was not rebuilt, its target not loaded, has no junction and so
+		// no loaded element linked to it to redirect.
+		if (!Junctions.ContainsKey(ourAnchor))
+		{
+			return;
+		}
 		foreach (Junction.Attachment attachment in Junctions[ourAnchor].Attachments)
 		{
 			NetworkElement otherElement = attachment.NetworkElement;

@@ -116,6 +116,9 @@ public class Path : LinearNetworkElement
                     $"this Path.");
         }
 
+        // The old spline's handlers go, so its later edits no longer change this Path's Uids; a
+        // loaded Path has no spline yet.
+        this.Spline?.CancelAnchorCallbacks();
         Spline = spline;
         RegisterSplineCallbacks();
     }

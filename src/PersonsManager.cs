@@ -322,6 +322,7 @@ public class Person : RoadUser
     {
         transform.SetPositionAndRotation(data.Position, data.Rotation);
         this.speed = data.Speed;
+        this.NavMeshAgent.speed = data.Speed;
         // The agent is given the destination directly instead of through ResumeWalking;
         // destination is only set on the line after, so ResumeWalking would throw here.
         if (data.Destination.HasValue)

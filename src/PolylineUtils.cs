@@ -10,8 +10,8 @@ public static class PolylineUtils
 
     public static bool FindPolylinesIntersection(List<Vector3> pointsA, List<Vector3> pointsB, float proximityThreshold, out int intersectionIdxA, out int intersectionIdxB)
     {
-        // Compares each new index i against all earlier j in both directions. That covers every
-        // pair inside the i-by-i square, and the closest pair under the threshold wins.
+        // Compares each new index i against all j up to i in both directions. That covers every
+        // pair inside the square up to i, and the closest pair under the threshold wins.
         bool foundIntersection = false;
         var additionalIterationsAfterDetection = 0;
         float closestDist = -1;
@@ -33,7 +33,7 @@ public static class PolylineUtils
             }
             
             furthestBackDist = -1; 
-            for (var j = 0; j < i; j++)
+            for (var j = 0; j <= i; j++)
             {
                 foreach (var indexes in new[]{(i,j), (j,i)})
                 {

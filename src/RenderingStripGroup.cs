@@ -812,8 +812,8 @@ public abstract class RenderingStripGroup<THolder, TElement, TGroup> : GroupOfHo
 
         // Each side is made relative to its own head anchor, so both polylines start near the
         // origin when they are intersected.
-        var leftRightPoints = leftStrip.RightOffsetPoints.Select(p => VectorUtils.ToGlobal(p, rightTransform) - VectorUtils.ToGlobal(leftAnchor, rightTransform)).ToList();
-        var rightLeftPoints = rightStrip.LeftOffsetPoints.Select(p => VectorUtils.ToGlobal(p, leftTransform) - VectorUtils.ToGlobal(rightAnchor, leftTransform)).ToList();
+        var leftRightPoints = leftStrip.RightOffsetPoints.Select(p => VectorUtils.ToGlobal(p, leftTransform) - VectorUtils.ToGlobal(leftAnchor, leftTransform)).ToList();
+        var rightLeftPoints = rightStrip.LeftOffsetPoints.Select(p => VectorUtils.ToGlobal(p, rightTransform) - VectorUtils.ToGlobal(rightAnchor, rightTransform)).ToList();
         // The intersection tolerance is two of the smaller of the two gaps. For example, gaps of
         // 0.5 and 1 give 1.
         float maxDistance = 2 * Mathf.Min(leftHolder.ApproxGapBetweenOffsetPoints, rightHolder.ApproxGapBetweenOffsetPoints);
@@ -1026,6 +1026,8 @@ public abstract class RenderingStripGroup<THolder, TElement, TGroup> : GroupOfHo
         }
         var result = new Mesh();
         result.CombineMeshes(parts);
+        // The per-shape meshes are copied into the result, so they are released here.
+        foreach (var part in parts) DestroyImmediate(part.mesh);
 
         return result;
     }

@@ -56,8 +56,10 @@ public abstract class SerializableUnion<T, T1, T2> : ISerializationCallbackRecei
 
     void ISerializationCallbackReceiver.OnBeforeSerialize()
     {
-        // Only the field matching the runtime type is refreshed; the other keeps whatever it held
-        // before.
+        // The field matching the runtime type is refreshed and the other cleared, so a stale
+        // value cannot win in OnAfterDeserialize.
+        Type1 = default;
+        Type2 = default;
         switch (Value)
         {
             case T1 t1:

@@ -184,8 +184,8 @@ public abstract class StripHolder<THolder, TElement, TGroup> :
     protected override void OnDisable() {
         // OnDisable can run before Initialize has set these fields; the mesh is cleared so a
         // disabled strip does not stay visible.
-        MeshFilter.mesh = null;
-        MeshCollider.sharedMesh = null;
+        if (MeshFilter != null) MeshFilter.mesh = null;
+        if (MeshCollider != null) MeshCollider.sharedMesh = null;
         
         // Only detach what Initialize attached.
         if (Initialized) {

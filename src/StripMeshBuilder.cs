@@ -85,9 +85,8 @@ internal static class StripMeshBuilder
 
             if (i != segBeginIdx) 
                 traveled += Vector3.Distance(middlePoints[i], middlePoints[i-1]);
-            // If one point or fewer remains, stripLength is zero and t becomes NaN on the first
-            // point.
-            var t = traveled / stripLength;
+            // If one point or fewer remains, or they coincide, stripLength is zero and t stays 0.
+            var t = stripLength > 0 ? traveled / stripLength : 0;
 
             // UV u is 0 on the left edge, 0.5 on the middle and 1 on the right edge, and v is the
             // fraction of the length traveled.

@@ -37,8 +37,8 @@ public class ThrustBrakeSection : MonoBehaviour, IDragHandler, IPointerUpHandler
 
     private void ReportTouch(Vector2 position)
     {
-        // The touch y is turned into canvas units before the bar bottom is subtracted, so the
-        // value handed to the bar is measured from the bar's bottom edge.
-        bar.HandleTouch((position.y / canvas.scaleFactor) - barBottom);
+        // The bar bottom is subtracted in screen pixels, then the distance is turned into canvas
+        // units, so the value handed to the bar is measured from the bar's bottom edge.
+        bar.HandleTouch((position.y - barBottom) / canvas.scaleFactor);
     }
 }

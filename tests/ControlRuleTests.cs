@@ -40,6 +40,12 @@ public class ControlRuleTests : GameTest
         Assert.Equal(1, Car.MotorThrottle);
         Run("drag Canvas/ThrustBrakeSection 1750 40");
         Assert.Equal(1, Car.BrakingIntensity);
+
+        // At scale 2 the 400-unit bar centred at 300 px spans -100 to 700 px, so 20 px is 60 units up.
+        EngineLoop.LoadScene("DefaultLevel");
+        Find<Canvas>().scaleFactor = 2;
+        Run("wait 0.1", "drag Canvas/ThrustBrakeSection 1750 20");
+        Assert.Equal(0.5f, Car.BrakingIntensity, 4);
     }
 
     [Fact]

@@ -14,6 +14,7 @@ public class DrivingJobTests : GameTest
         Run("key UpArrow 1");
         Assert.Equal(1, Car.MotorThrottle);
         Assert.True(Wheel("WheelRL").motorTorque > 0);
+        Assert.Equal(Car.MotorTorque / 2, Wheel("WheelRL").motorTorque);
         Assert.Equal(0, Wheel("WheelFL").motorTorque);
         Assert.True(Car.GetComponent<AudioSource>().volume > 0);
 

@@ -112,6 +112,13 @@ public class NetworkRuleTests : GameTest
         Assert.Equal(2, b.GetJunction(N(0)).Attachments.Count);
         Assert.Same(a, network.GetElement(a.ElementUid));
         Assert.Throws<ArgumentException>(() => network.GetElement(Straight(0, 1).ElementUid));
+
+        // Loaded alone, c keeps its saved link to b but has no junction to redirect.
+        var loaded = JsonUtility.FromJson<Path>(JsonUtility.ToJson(c));
+        loaded.SetSpline(JsonUtility.FromJson<BezierSpline>(JsonUtility.ToJson(c.Spline)));
+        Assert.True(loaded.IsAttached(loaded.GetAnchorUid(N(0))));
+        loaded.DetachAll();
+        Assert.False(loaded.IsAttached(loaded.GetAnchorUid(N(0))));
     }
 
     [Fact]
@@ -140,6 +147,10 @@ public class NetworkRuleTests : GameTest
         var even = spline.UniformalizePoints(samples, 5f).ToList();
         Assert.All(even.Skip(1).Zip(even), pair => Assert.Equal(5, Vector3.Distance(pair.First.Point, pair.Second.Point), 1));
         Assert.Throws<InvalidOperationException>(() => new BezierSpline(Vector3.zero).PointClosestTo(Vector3.zero));
+
+        var corner = BezierUtils.Offset2D(new BezierSpline(new List<Vector3> { new(0, 0, 0), new(10, 0, 0), new(10, 0, 10), new(10, 0, 20) }), 2);
+        var expected = new[] { new Vector3(0, 0, -2), new Vector3(12, 0, -2), new Vector3(12, 0, 10), new Vector3(12, 0, 20) };
+        Assert.All(expected.Zip(corner.Points), pair => Assert.True(Vector3.Distance(pair.First, pair.Second) < 1e-4f));
     }
 
     [Fact]
@@ -158,7 +169,7 @@ public class NetworkRuleTests : GameTest
         var lineA = Enumerable.Range(0, 10).Select(i => new Vector3(i, 0, 0)).ToList();
         var lineB = Enumerable.Range(0, 10).Select(i => new Vector3(6, 0, 6 - i)).ToList();
         Assert.True(PolylineUtils.FindPolylinesIntersection(lineA, lineB, 1.2f, out var indexA, out var indexB));
-        Assert.Equal((6, 5), (indexA, indexB));
+        Assert.Equal((6, 6), (indexA, indexB));
         Assert.False(PolylineUtils.FindPolylinesIntersection(lineA, lineA.Select(p => p + Vector3.forward * 3).ToList(), 1.2f, out _, out _));
     }
 }

@@ -50,6 +50,28 @@ public class SerializationRuleTests : GameTest
         var standing = new PersonData(Vector3.zero, Quaternion.identity, (Vector3?)null, 1);
         Assert.Equal(new Vector3(1, 2, 3), ((Vector3?)JsonUtility.FromJson<PersonData>(JsonUtility.ToJson(walking)).Destination).Value);
         Assert.Null((Vector3?)JsonUtility.FromJson<PersonData>(JsonUtility.ToJson(standing)).Destination);
+
+        // A reloaded spline emptied and grown again restarts at its first anchor.
+        var path = Path.NewPath(new BezierSpline(new Vector3(30, 0, 0)));
+        path.Spline.AppendSegment(new Vector3(60, 0, 0), new Vector3(40, 0, 0), new Vector3(50, 0, 0));
+        path.SetSpline(JsonUtility.FromJson<BezierSpline>(JsonUtility.ToJson(path.Spline)));
+        path.Spline.RemoveSegment(3);
+        path.Spline.RemoveSegment(0);
+        path.Spline.AppendSegment(new Vector3(40, 0, 0), new Vector3(33, 0, 0), new Vector3(36, 0, 0));
+        Assert.Equal(new Vector3(30, 0, 0), path.Spline.Points[0]);
+    }
+
+    [Fact]
+    public void HolderUnionReloadsTheHolderLastAssigned()
+    {
+        StartLevel();
+        var union = new SerializableLinearNetworkElementHolder { Value = Find<PathHolder>() };
+        var callbacks = (ISerializationCallbackReceiver)union;
+        callbacks.OnBeforeSerialize();
+        union.Value = Find<OffsetPathHolder>();
+        callbacks.OnBeforeSerialize();
+        callbacks.OnAfterDeserialize();
+        Assert.Same(Find<OffsetPathHolder>(), union.Value);
     }
 
     [Fact]
