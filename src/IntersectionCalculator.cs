@@ -65,10 +65,11 @@ public struct Line2D
         {
             // x cannot be eliminated through D, and y not back-substituted through A.
             var determinant = A * E - B * D;
-            intersection = Mathf.Approximately(determinant, 0)
-                ? new Vector2()
-                : new Vector2((B * F - C * E) / determinant, (C * D - A * F) / determinant);
-            return !Mathf.Approximately(determinant, 0);
+            bool intersects = !Mathf.Approximately(determinant, 0);
+            intersection = intersects
+                ? new Vector2((B * F - C * E) / determinant, (C * D - A * F) / determinant)
+                : new Vector2();
+            return intersects;
         }
         
         // y(B - AE/D) = AF/D - C

@@ -299,11 +299,11 @@ public abstract class NetworkElement : IHolderObserver, ISerializationCallbackRe
 	{
 		// An anchor whose saved link was not rebuilt, its target not loaded, has no junction and so
 		// no loaded element linked to it to redirect.
-		if (!Junctions.ContainsKey(ourAnchor))
+		if (!Junctions.TryGetValue(ourAnchor, out Junction junction))
 		{
 			return;
 		}
-		foreach (Junction.Attachment attachment in Junctions[ourAnchor].Attachments)
+		foreach (Junction.Attachment attachment in junction.Attachments)
 		{
 			NetworkElement otherElement = attachment.NetworkElement;
 			AnchorID otherAnchorUid = attachment.AnchorUid;
