@@ -72,9 +72,9 @@ public abstract class StripHolder<THolder, TElement, TGroup> :
         }
     }
 
-    bool TryGetPathHolder(out PathHolder ph) { return TryGetComponent(out ph); }
+    bool TryGetPathHolder(out PathHolder pathHolder) { return TryGetComponent(out pathHolder); }
 
-    bool TryGetOffsetPathHolder(out OffsetPathHolder oph) { return TryGetComponent(out oph); }
+    bool TryGetOffsetPathHolder(out OffsetPathHolder offsetPathHolder) { return TryGetComponent(out offsetPathHolder); }
 
     protected abstract TElement CreateNewElement();
 
@@ -106,16 +106,16 @@ public abstract class StripHolder<THolder, TElement, TGroup> :
 
             if (cache.CachedOffsetPoints.Get(Side.Left).Count > 0 &&
                 cache.CachedOffsetPoints.Get(Side.Right).Count > 0) {
-                var headHolder = cache.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Head);
-                var tailHolder = cache.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Tail);
+                var headSlicedPoints = cache.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Head);
+                var tailSlicedPoints = cache.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Tail);
 
-                var loheight = Mathf.Max(headHolder.Get(Side.Left), tailHolder.Get(Side.Left));
-                var roheight = Mathf.Max(headHolder.Get(Side.Right), tailHolder.Get(Side.Right));
+                var leftSlicedPoints = Mathf.Max(headSlicedPoints.Get(Side.Left), tailSlicedPoints.Get(Side.Left));
+                var rightSlicedPoints = Mathf.Max(headSlicedPoints.Get(Side.Right), tailSlicedPoints.Get(Side.Right));
 
                 // Cuts the length by the share of points sliced at the ends: 10 of 40 points gives
                 // 0.75, and the smaller of the two sides is used.
-                result = Mathf.Min(1f - (float) loheight / cache.CachedOffsetPoints.Get(Side.Left).Count,
-                                   1f - (float) roheight / cache.CachedOffsetPoints.Get(Side.Right).Count);
+                result = Mathf.Min(1f - (float) leftSlicedPoints / cache.CachedOffsetPoints.Get(Side.Left).Count,
+                                   1f - (float) rightSlicedPoints / cache.CachedOffsetPoints.Get(Side.Right).Count);
             }
         }
 
@@ -165,12 +165,12 @@ public abstract class StripHolder<THolder, TElement, TGroup> :
         gameObject.AddComponent<MeshFilter>();
         gameObject.AddComponent<MeshCollider>();
         // The OffsetPathHolder finds its PathHolder in a parent, so parent must hold one.
-        var oph = gameObject.AddComponent<OffsetPathHolder>();
+        var offsetPathHolder = gameObject.AddComponent<OffsetPathHolder>();
         var holder = gameObject.AddComponent<THolder>();
 
         // Pushes the strip's centre out by half its width, so its inner edge sits at the given
         // offset: offset -3, width 2 gives -4.
-        oph.Element.Offset = Mathf.Sign(offset) * (Mathf.Abs(offset) + holder.Element.Width / 2f);
+        offsetPathHolder.Element.Offset = Mathf.Sign(offset) * (Mathf.Abs(offset) + holder.Element.Width / 2f);
 
         return holder;
     }

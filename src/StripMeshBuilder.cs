@@ -48,19 +48,19 @@ internal static class StripMeshBuilder
         // The left, right and middle lists are indexed together by i, so they must have the same
         // length.
         var numOfSegments = leftOffsetPoints.Count;
-        var numOfSlicedPoints = offsetPoints.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Head);
-        var numOfSlicedPoints1 = offsetPoints.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Tail);
+        var headSlicedPoints = offsetPoints.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Head);
+        var tailSlicedPoints = offsetPoints.NumOfSlicedPoints.Get(LinearNetworkElement.LinearEnd.Tail);
 
         MeshBuilder meshBuilder = new MeshBuilder(numOfSegments * 2);
 
-        int prevP1Idx = -1, prevP4Idx = -1, prevP5Idx = -1, prevP6Idx = -1, prevP7Idx = -1;
+        int prevBottomLeftIdx = -1, prevBottomRightIdx = -1, prevTopLeftIdx = -1, prevTopRightIdx = -1, prevTopMiddleIdx = -1;
         int numOfConstructed = 0;
         float stripLength = 0;
 
         // The larger slice count of the two sides is used at each end, so both edges are trimmed
         // evenly. For example, with head counts left 2 and right 3, drawing starts at index 3.
-        int segBeginIdx = Mathf.Max(numOfSlicedPoints.Get(Side.Left), numOfSlicedPoints.Get(Side.Right));
-        int segEndIdx = Mathf.Max(numOfSlicedPoints1.Get(Side.Left), numOfSlicedPoints1.Get(Side.Right));
+        int segBeginIdx = Mathf.Max(headSlicedPoints.Get(Side.Left), headSlicedPoints.Get(Side.Right));
+        int segEndIdx = Mathf.Max(tailSlicedPoints.Get(Side.Left), tailSlicedPoints.Get(Side.Right));
 
         // This first pass only adds up the length of the unsliced centre line, so that UV v can
         // run from 0 to 1 over the drawn part.
@@ -80,8 +80,8 @@ internal static class StripMeshBuilder
             // Handles slicing at the end.
             if (i >= numOfSegments - segEndIdx) break;
 
-            var newP5 = leftOffsetPoints[i];
-            var newP4 = rightOffsetPoints[i];
+            var leftPoint = leftOffsetPoints[i];
+            var rightPoint = rightOffsetPoints[i];
 
             if (i != segBeginIdx) 
                 traveled += Vector3.Distance(middlePoints[i], middlePoints[i-1]);
@@ -90,38 +90,37 @@ internal static class StripMeshBuilder
 
             // UV u is 0 on the left edge, 0.5 on the middle and 1 on the right edge, and v is the
             // fraction of the length traveled.
-            int p5Idx = meshBuilder.AddVertex(newP5, new Vector2(0, t));
-            int p4Idx = meshBuilder.AddVertex(newP4, new Vector2(1, t));
-            int p1Idx = meshBuilder.AddVertex(newP5.AddY(strip.Height), new Vector2(0, t));
-            int p0Idx = meshBuilder.AddVertex(middlePoints[i].AddY(strip.Height), new Vector2(.5f, t));
-            int p2Idx = meshBuilder.AddVertex(newP4.AddY(strip.Height), new Vector2(1, t));
+            int bottomLeftIdx = meshBuilder.AddVertex(leftPoint, new Vector2(0, t));
+            int bottomRightIdx = meshBuilder.AddVertex(rightPoint, new Vector2(1, t));
+            int topLeftIdx = meshBuilder.AddVertex(leftPoint.AddY(strip.Height), new Vector2(0, t));
+            int topMiddleIdx = meshBuilder.AddVertex(middlePoints[i].AddY(strip.Height), new Vector2(.5f, t));
+            int topRightIdx = meshBuilder.AddVertex(rightPoint.AddY(strip.Height), new Vector2(1, t));
 
             if (numOfConstructed == 0)
             {
                 // Connect top of first segment.
-                meshBuilder.AddQuad(p5Idx, p1Idx, p2Idx, p4Idx);
+                meshBuilder.AddQuad(bottomLeftIdx, topLeftIdx, topRightIdx, bottomRightIdx);
             }
             else
             {
                 // subsequent segments
-                meshBuilder.AddQuadPrismTunnelWithMiddle(prevP1Idx, p5Idx, p4Idx, prevP4Idx, prevP5Idx,
-                    p1Idx, p2Idx, prevP6Idx, prevP7Idx, p0Idx);
+                meshBuilder.AddQuadPrismTunnelWithMiddle(prevBottomLeftIdx, bottomLeftIdx, bottomRightIdx, prevBottomRightIdx, prevTopLeftIdx,
+                    topLeftIdx, topRightIdx, prevTopRightIdx, prevTopMiddleIdx, topMiddleIdx);
             }
 
-            // The names are shifted on purpose: the prevP names hold this row's bottom-left,
-            // bottom-right, top-left, top-right and top-middle indices for use by the next tunnel.
-            prevP1Idx = p5Idx;
-            prevP4Idx = p4Idx;
-            prevP5Idx = p1Idx;
-            prevP6Idx = p2Idx;
-            prevP7Idx = p0Idx;
+            // This row's indices are kept for the next tunnel.
+            prevBottomLeftIdx = bottomLeftIdx;
+            prevBottomRightIdx = bottomRightIdx;
+            prevTopLeftIdx = topLeftIdx;
+            prevTopRightIdx = topRightIdx;
+            prevTopMiddleIdx = topMiddleIdx;
 
             numOfConstructed++;
         }
 
         // Connect top of last segment.
         if (numOfConstructed >= 2)
-            meshBuilder.AddQuad(prevP4Idx, prevP6Idx, prevP5Idx, prevP1Idx);
+            meshBuilder.AddQuad(prevBottomRightIdx, prevTopRightIdx, prevTopLeftIdx, prevBottomLeftIdx);
 
         return meshBuilder.ToMesh();
     }
