@@ -107,10 +107,10 @@ public class TaxiMission : MonoBehaviour, IPersistentDataContainer {
     }
 
     /// <summary>
-    /// Waits between offers follow an exponential distribution with rate 0.2, a mean of 5 seconds,
-    /// bounded to 2 to 10 seconds.
+    /// Waits between offers follow an exponential distribution with a mean of 5 seconds, bounded to
+    /// 2 to 10 seconds.
     /// </summary>
-    private float GetWaitTime() => MathUtils.ExponentialDistribution(0.2f, MinWaitTimeForCustomer, MaxWaitTimeForCustomer);
+    private float GetWaitTime() => MathUtils.ExponentialDistribution(1 / MeanWaitTimeForCustomer, MinWaitTimeForCustomer, MaxWaitTimeForCustomer);
 
     /// <summary>
     /// OnStateChange receives the old state before State is replaced, so handlers can compare the
@@ -463,7 +463,6 @@ public class TaxiMission : MonoBehaviour, IPersistentDataContainer {
             out NetworkSearch.OrientedVertex searchStart) {
         road = TaxiCar.OldestHostOfType<RoadHolder>();
         if (road == null) {
-            road = null;
             carPosition = null;
             searchStart = null;
             return false;
