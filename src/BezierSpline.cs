@@ -509,10 +509,10 @@ public class BezierSpline : IHolderObserver
     /// For example, anchor 2 is at point index 6.
     /// </summary>
     public PointIdx GetAnchorIdx(AnchorNumber anchorNumber) =>
-        (PointIdx) ((int) anchorNumber * 3);
+        (int) anchorNumber * 3;
 
     /// <param name="idx"> point index (anchor or tangent) </param>
-    public AnchorNumber GetAnchorNumber(PointIdx idx) => (AnchorNumber) ((int) idx / 3);
+    public AnchorNumber GetAnchorNumber(PointIdx idx) => (AnchorNumber) (idx / 3);
 
     public bool IsAnchor(PointIdx pointIdx) => pointIdx < Points.Count && pointIdx % 3 == 0;
     public bool IsTangent(PointIdx pointIdx) => pointIdx < Points.Count && pointIdx % 3 != 0;
@@ -594,7 +594,7 @@ public readonly struct SplineSegmentView : IEquatable<SplineSegmentView>
         Vector3 lastP = Interpolate(1);
         distance += UnityEngine.Vector3.Distance(prevPoint, lastP);
 
-        yield return new BezierSpline.SampledPoint(this.Interpolate(1f), tOffset + 1f, distance, this);
+        yield return new BezierSpline.SampledPoint(lastP, tOffset + 1f, distance, this);
     }
 
     public LinearNetworkElement.LinearEnd GetEndType(BezierSpline.AnchorNumber end)

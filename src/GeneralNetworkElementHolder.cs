@@ -27,8 +27,7 @@ public class GeneralNetworkElementHolder :
                     // rotation.
                     var anchorLocalXZ = transform.InverseTransformPoint(VectorUtils.WithY(transform.TransformPoint(localPos), 0f));
 
-                    var anchor = new NetworkElement.Anchor(anchorHolder.Element.GetAnchorUid(Element), anchorLocalXZ);
-                    return anchor;
+                    return new NetworkElement.Anchor(anchorHolder.Element.GetAnchorUid(Element), anchorLocalXZ);
                 }).ToList();
 
         // Replaces the whole anchor list each call, so an anchor holder that was removed drops out

@@ -251,9 +251,8 @@ public class NetworkSearch
         {
             if (path.GetImmediateNeighbor(anchor, direction, out var neighbor))
             {
-                var dist = distance;
                 candidates.Add(new FoundOrientedVertex(path, neighbor.Uid, direction,
-                                                         dist + neighbor.ApproxDistance, predecessor));
+                                                         distance + neighbor.ApproxDistance, predecessor));
             }
         }
 

@@ -779,7 +779,6 @@ public abstract class RenderingStripGroup<THolder, TElement, TGroup> : GroupOfHo
         var orientedStrips = Enumerable.Range(0, attachments.Count).Select((attIdx) =>
         {
             var otherPath = attachments[attIdx].Path;
-            var otherSpline = otherPath.Spline;
             var otherEnd = otherPath.GetEndType(attachments[attIdx].AnchorUid);
             return OrientedStrip<TElement>.StartingFrom(holders[attIdx].Element, otherEnd);
         }).ToList();
@@ -790,8 +789,8 @@ public abstract class RenderingStripGroup<THolder, TElement, TGroup> : GroupOfHo
         CollectionUtils.SortBy(orientedStrips, strip =>
         {
             var stripTransform = GetHolder(strip.Strip).transform;
-            var angle = VectorUtils.DirectionToGlobal(strip.Tangent(0), stripTransform);
-            return Vector3.SignedAngle(Vector3.forward, angle, Vector3.up);
+            var direction = VectorUtils.DirectionToGlobal(strip.Tangent(0), stripTransform);
+            return Vector3.SignedAngle(Vector3.forward, direction, Vector3.up);
         });
 
         return orientedStrips;
@@ -844,20 +843,20 @@ public abstract class RenderingStripGroup<THolder, TElement, TGroup> : GroupOfHo
 
     private static bool HasExactlyOneNonEnd(Junction junction)
     {
-        bool StripAttachmentMet = false;
+        bool nonEndAttachmentMet = false;
 
         foreach (var att in junction.Attachments)
         {
             if (!IsEndAttachment(att))
             {
-                if (StripAttachmentMet) return false;
-                StripAttachmentMet = true;
+                if (nonEndAttachmentMet) return false;
+                nonEndAttachmentMet = true;
             }
         }
 
         // False when there are no non-end attachments at all, so an empty junction is only handled
         // by IsEndsOnly.
-        return StripAttachmentMet;
+        return nonEndAttachmentMet;
     }
 
     /// <summary>

@@ -63,7 +63,6 @@ public class SteeringControlSection : MonoBehaviour, IDragHandler, IPointerUpHan
     private bool InsideIgnoredZone(Vector3 position)
     {
         var distanceFromCenter = (position - SteeringWheel.transform.position).magnitude;
-        var distanceFromZoneCenter = distanceFromCenter;
-        return distanceFromZoneCenter <= ignoredZoneRadius;
+        return distanceFromCenter <= ignoredZoneRadius;
     }
 }
