@@ -110,9 +110,9 @@ public static class MathUtils
     public static float NormalDistribution(float mean, float stdDev)
     {
         // Using 1 - u keeps the value in (0,1], which avoids Log(0) below.
-        var randNormal1 = 1f - (float) random.NextDouble();
-        var randNormal2 = 1f - (float) random.NextDouble();
-        var sample = Mathf.Sqrt(-2.0f * Mathf.Log(randNormal1)) * Mathf.Sin(2.0f * Mathf.PI * randNormal2);
+        var uniform1 = 1f - (float) random.NextDouble();
+        var uniform2 = 1f - (float) random.NextDouble();
+        var sample = Mathf.Sqrt(-2.0f * Mathf.Log(uniform1)) * Mathf.Sin(2.0f * Mathf.PI * uniform2);
 
         return mean + sample * stdDev;
     }

@@ -86,17 +86,17 @@ public class Network : GroupOfHolders<INetworkElementHolder>
 		Debug.Log($"!! elements in network ({members.Count}):");
 		foreach (INetworkElementHolder elementHolder in members)
 		{
-			if (elementHolder is PathHolder roadHolder)
+			if (elementHolder is PathHolder pathHolder)
 			{
-				Path road = roadHolder.Element;
-				if (road == null)
+				Path path = pathHolder.Element;
+				if (path == null)
 				{
 					Debug.Log($"!null");
 				}
 				else
 				{
-					Debug.Log($"!path{road} (no. junctions: {road.Junctions.Count})");
-					PrintPathDebugInfo(road);
+					Debug.Log($"!path{path} (no. junctions: {path.Junctions.Count})");
+					PrintPathDebugInfo(path);
 				}
 			}
 		}

@@ -28,9 +28,9 @@ public abstract class NetworkElement : IHolderObserver, ISerializationCallbackRe
 		[field: SerializeField]
 		public AnchorID OtherAnchorUid { get; private set; }
 
-		public SerializableAttachmentInfo(ElementID otherPathUid, AnchorID otherAnchorUid)
+		public SerializableAttachmentInfo(ElementID otherElementUid, AnchorID otherAnchorUid)
 		{
-			OtherElementUid = otherPathUid;
+			OtherElementUid = otherElementUid;
 			OtherAnchorUid = otherAnchorUid;
 		}
 	}
@@ -273,7 +273,7 @@ public abstract class NetworkElement : IHolderObserver, ISerializationCallbackRe
 	/// <exception cref="ArgumentException">
 	/// Thrown if no element attached at this anchor is a serialization parent of it
 	/// </exception>
-	private (ElementID ParentPathUid, AnchorID ParentAnchorUid) GetSomeSerializationParent(AnchorID ourAnchor)
+	private (ElementID ParentElementUid, AnchorID ParentAnchorUid) GetSomeSerializationParent(AnchorID ourAnchor)
 	{
 		// Throws KeyNotFoundException when the anchor has no junction; callers check Junctions
 		// first.

@@ -66,7 +66,8 @@ public class ThrustBrakeBar : MonoBehaviour
             RequestedMode = ThrustOrBrake.Thrust;
             RequestedAmount = (distanceFromBottom - availableBrakeHeight) / (barHeight - availableBrakeHeight);
         }
-        // Touches above the top are capped at 1; touches below the bottom can push brake above 1.
+        // Capped at 1, so a touch above the top gives full throttle and one below the bottom full
+        // brake.
         RequestedAmount = Mathf.Min(RequestedAmount, 1);
     }
 
