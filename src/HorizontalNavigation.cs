@@ -237,7 +237,7 @@ public class HorizontalNavigation : MonoBehaviour
         var holder = ((INetworkElementHolder) element.Holder).GetRoad();
         if (holder != null)
             return holder.Element.Width / 4;
-        return 0f;
+        return DefaultOffset;
     }
     
     private float GetOffset(IVertex vertex, float offsetSize)
@@ -246,7 +246,7 @@ public class HorizontalNavigation : MonoBehaviour
         {
             return GetOffset(orientedVertex.Direction, offsetSize);
         }
-        return 0f;
+        return DefaultOffset;
     }
 
     /// <summary>
