@@ -143,8 +143,8 @@ public class Car : RoadUser, IPersistentDataContainer
     }
 
     /// <summary>
-    /// The drive and brake counts are recomputed on each enable, and HandleWheels divides and
-    /// multiplies by them.
+    /// The drive and brake counts are recomputed on each enable, and HandleWheels divides the
+    /// torques by them.
     /// </summary>
     private void OnEnable()
     {
